@@ -41,7 +41,10 @@ namespace RungunLauncher
             CheckForUpdate();
 
             if (Settings[2] == "Keep open")
+            {
                 closeAtLaunch = false;
+                CloseLuancherButton.Content = "X Launcher bei Spielstart schließen";
+            }
         }
 
         void CheckForUpdate()
