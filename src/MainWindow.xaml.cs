@@ -51,10 +51,21 @@ namespace RungunLauncher
         {
             const string OnlineVersion = "https://drive.google.com/uc?export=download&id=VERSION_FILE_ID";
 
-            WebClient client = new WebClient();
-            Stream stream = client.OpenRead(OnlineVersion);
-            StreamReader reader = new StreamReader(stream);
-            string version = reader.ReadToEnd();
+            string version;
+            try
+            {
+                using (WebClient client = new WebClient())
+                using (Stream stream = client.OpenRead(OnlineVersion))
+                using (StreamReader reader = new StreamReader(stream))
+                {
+                    version = reader.ReadToEnd();
+                }
+            }
+            catch (WebException)
+            {
+                //offline: an installed game stays playable
+                version = File.Exists(Path.Combine(Settings[1], "RungunGameVersion.txt")) ? GetGameVersion() : "Server nicht erreichbar";
+            }
 
             InstalledVersionLabel.Content = "Installierte Spieleversion: " + GetGameVersion();
 
@@ -83,10 +94,23 @@ namespace RungunLauncher
             GameButton.Visibility = Visibility.Hidden;
 
             //Download vorbereiten
-            WebClient client = new WebClient();
-            Stream stream = client.OpenRead("https://drive.google.com/uc?export=download&id=DOWNLOAD_LINK_FILE_ID");
-            StreamReader reader = new StreamReader(stream);
-            string link = reader.ReadToEnd();
+            string link;
+            try
+            {
+                using (WebClient client = new WebClient())
+                using (Stream stream = client.OpenRead("https://drive.google.com/uc?export=download&id=DOWNLOAD_LINK_FILE_ID"))
+                using (StreamReader reader = new StreamReader(stream))
+                {
+                    link = reader.ReadToEnd();
+                }
+            }
+            catch (WebException ex)
+            {
+                MessageBox.Show("Download fehlgeschlagen: " + ex.Message);
+                GameButton.Visibility = Visibility.Visible;
+                CheckForUpdate();
+                return;
+            }
 
             DownloadProgressBar.Visibility = Visibility.Visible;
             using (var downloadclient = new WebClient())
@@ -103,7 +127,8 @@ namespace RungunLauncher
             GameButton.Content = "Entpacke...";
             GameButton.Visibility = Visibility.Visible;
 
-            ZipFile.ExtractToDirectory(Path.Combine(Settings[1], "DownloadedGameFiles.zip"), Settings[1]);
+            if (e.Error != null) MessageBox.Show("Download fehlgeschlagen: " + e.Error.Message);
+            else ZipFile.ExtractToDirectory(Path.Combine(Settings[1], "DownloadedGameFiles.zip"), Settings[1]);
             File.Delete(Path.Combine(Settings[1], "DownloadedGameFiles.zip"));
 
             //recheck
